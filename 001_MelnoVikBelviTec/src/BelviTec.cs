@@ -197,6 +197,28 @@ namespace MelnoVik.BelviTec
         }
     }
 
+    public class ClientContextEndpointBehaviorAttribute : Attribute, IEndpointBehavior
+    {
+        // No new behavior is required
+        public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters)
+        {
+        }
+        // Adding new Message Inspector ClientContextMessageInspector to the client runtime
+        public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime)
+        {
+            clientRuntime.MessageInspectors.Add(new ClientContextMessageInspector());
+        }
+        // Adding new Message Inspector ClientContextMessageInspector to the endpoint dispatcher
+        public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
+        {
+            endpointDispatcher.DispatchRuntime.MessageInspectors.Add(new ClientContextMessageInspector());
+        }
+
+        public void Validate(ServiceEndpoint endpoint)
+        {
+        }
+    }
+
     public class MultiThreadedContextFactory
     {
         static Dictionary<string, ClientContext> ClientContextList = new Dictionary<string, ClientContext>();

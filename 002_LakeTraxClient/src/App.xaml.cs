@@ -26,6 +26,10 @@ namespace LakeTraxClient
 			}
 			else
 			{
+				// What Globals logs goes to the app log file
+				System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Globals.AppDataLoggingFolderLocation));
+				System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(Globals.AppDataLoggingFolderLocation));
+
 				var directoryPath = Globals.AppDataFolderLocation;
 
 				// Remove zip files from upload directory
@@ -35,8 +39,8 @@ namespace LakeTraxClient
 					int fileArrayCount = fileArray.Count();
 					for (int i = 0; i < fileArrayCount; i++)
 					{
-						// Matches ".zip" anywhere in the full path, not only as the extension.
-						if(fileArray[i].Contains(".zip") == true)
+						// Only files whose name ends in ".zip".
+						if(fileArray[i].EndsWith(".zip") == true)
 						{
 							try
 							{

@@ -134,9 +134,9 @@ namespace LakeTraxClient
 
         public static void LogClientErrorLocal(Exception ex)
         {
-            // Throws if ex is null, or if its StackTrace is null, as it is for an exception that
-            // was never thrown.
-            Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write("Exception: " + ex.Message + "\r\nStack Trace: " + ex.StackTrace.ToString(), "AppLog");
+            // Throws if ex is null; an exception that was never thrown has no StackTrace and is
+            // logged with an empty one.
+            Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write("Exception: " + ex.Message + "\r\nStack Trace: " + ex.StackTrace, "AppLog");
         }
 
         public static void LogMessage(string message)

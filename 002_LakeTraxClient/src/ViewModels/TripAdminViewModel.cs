@@ -1,0 +1,6 @@
+namespace LakeTraxClient.ViewModels
+{
+    public class TripAdminViewModel
+    {
+    }
+}
