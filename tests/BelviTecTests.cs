@@ -114,8 +114,14 @@ namespace Security.Tests
         [Fact]
         public void ServiceSeesTheCallersContext()
         {
+            // A client on thread-pool threads keeps its context while the service takes calls on the pool too
+            string poolThreadName = System.Threading.Tasks.Task.Run(() => Thread.CurrentThread.Name).Result;
+            ClientContext pooled = new ClientContext("pooled"), found = null;
+            MultiThreadedContextFactory.SetContext(poolThreadName, pooled);
             Assert.Equal("alice||TrueTrueTrueTrueTrue", CallAs(new ClientContext("alice", "secret"), Configured));
             Assert.Equal("|guid-1|FalseFalseFalseFalseFalse", CallAs(new ClientContext("guid-1"), Configured));
+            Assert.True(MultiThreadedContextFactory.TryGetContext(poolThreadName, ref found));
+            Assert.Same(pooled, found);
         }
 
         [Fact]
@@ -167,6 +173,19 @@ namespace Security.Tests
             Assert.False(MultiThreadedContextFactory.TryGetContext(Guid.NewGuid().ToString(), ref found));
             MultiThreadedContextFactory.SetContext("no context", null);
             Assert.False(MultiThreadedContextFactory.TryGetContext("no context", ref found));
+
+            // Threads register their contexts at the same time
+            System.Threading.Tasks.Parallel.For(0, 4, i =>
+            {
+                for (int j = 0; j < 20000; j++)
+                {
+                    MultiThreadedContextFactory.SetContext(i + "/" + j, first);
+                }
+            });
+            for (int j = 0; j < 20000; j++)
+            {
+                Assert.True(MultiThreadedContextFactory.TryGetContext("3/" + j, ref found));
+            }
         }
     }
 }

@@ -114,7 +114,7 @@ namespace MelnoVik.BelviTec
                 ClientContext clientContext = null;
                 if (MultiThreadedContextFactory.TryGetContext(Thread.CurrentThread.Name, ref clientContext) == false)
                 {
-                    throw new ArgumentException("Thread.CurrentThread.Name", "Could not find the ClientContext object by using CurrentThread.Name=" + Thread.CurrentThread.Name);
+                    throw new ArgumentException("Could not find the ClientContext object by using CurrentThread.Name=" + Thread.CurrentThread.Name, "Thread.CurrentThread.Name");
                 }
                 MessageHeader untyped = MessageHeader.CreateHeader(headerName, headerNameSpace, clientContext);
 
@@ -145,8 +145,11 @@ namespace MelnoVik.BelviTec
             ClientContext ClientContext;
             ClientContext = request.Headers.GetHeader<ClientContext>(headerName, headerNameSpace);
 
-            // Save ClientContext based on Client Thread Name.
-            MultiThreadedContextFactory.SetContext(Thread.CurrentThread.Name, ClientContext);
+            // Save ClientContext based on Client Thread Name. Not on a thread-pool thread: those share one name, so other callers would get this ClientContext.
+            if (!Thread.CurrentThread.IsThreadPoolThread)
+            {
+                MultiThreadedContextFactory.SetContext(Thread.CurrentThread.Name, ClientContext);
+            }
             OperationContext.Current.Extensions.Add(ClientContext);
 
             return request.Headers.MessageId;
@@ -154,7 +157,7 @@ namespace MelnoVik.BelviTec
 
         public void BeforeSendReply(ref Message reply, object correlationState)
         {
-            OperationContext.Current.Extensions.Remove(ClientContext.Current);
+            OperationContext.Current.Extensions.Remove(OperationContext.Current.Extensions.Find<ClientContext>());
         }
     }
 
@@ -229,13 +232,16 @@ namespace MelnoVik.BelviTec
                 key = "";
             }
 
-            if (ClientContextList.ContainsKey(key))
+            lock (ClientContextList)
             {
-                ClientContextList[key] = context;
-            }
-            else
-            {
-                ClientContextList.Add(key, context);
+                if (ClientContextList.ContainsKey(key))
+                {
+                    ClientContextList[key] = context;
+                }
+                else
+                {
+                    ClientContextList.Add(key, context);
+                }
             }
         }
         public static bool TryGetContext(string key, ref ClientContext context)
@@ -245,13 +251,16 @@ namespace MelnoVik.BelviTec
                 key = "";
             }
             context = null;
-            bool TryGetContext = ClientContextList.ContainsKey(key);
-            if (TryGetContext)
+            lock (ClientContextList)
             {
-                context = ClientContextList[key];
-                TryGetContext = context != null;
+                bool TryGetContext = ClientContextList.ContainsKey(key);
+                if (TryGetContext)
+                {
+                    context = ClientContextList[key];
+                    TryGetContext = context != null;
+                }
+                return TryGetContext;
             }
-            return TryGetContext;
         }
     }
 
