@@ -142,15 +142,15 @@ namespace MelnoVik.BelviTec
         {
 
 
-            ClientContext ClientContext;
-            ClientContext = request.Headers.GetHeader<ClientContext>(headerName, headerNameSpace);
+            ClientContext clientContext;
+            clientContext = request.Headers.GetHeader<ClientContext>(headerName, headerNameSpace);
 
             // Save ClientContext based on Client Thread Name. Not on a thread-pool thread: those share one name, so other callers would get this ClientContext.
             if (!Thread.CurrentThread.IsThreadPoolThread)
             {
-                MultiThreadedContextFactory.SetContext(Thread.CurrentThread.Name, ClientContext);
+                MultiThreadedContextFactory.SetContext(Thread.CurrentThread.Name, clientContext);
             }
-            OperationContext.Current.Extensions.Add(ClientContext);
+            OperationContext.Current.Extensions.Add(clientContext);
 
             return request.Headers.MessageId;
         }
@@ -253,13 +253,13 @@ namespace MelnoVik.BelviTec
             context = null;
             lock (ClientContextList)
             {
-                bool TryGetContext = ClientContextList.ContainsKey(key);
-                if (TryGetContext)
+                bool found = ClientContextList.ContainsKey(key);
+                if (found)
                 {
                     context = ClientContextList[key];
-                    TryGetContext = context != null;
+                    found = context != null;
                 }
-                return TryGetContext;
+                return found;
             }
         }
     }
@@ -268,8 +268,7 @@ namespace MelnoVik.BelviTec
     {
         public static ClientContext GetCurrentThreadClientContext()
         {
-            ClientContext ClientContext = new ClientContext();
-            return ClientContext.GetClientContext();
+            return new ClientContext().GetClientContext();
         }
 
         public static bool IsCurrentUserValid()
@@ -294,17 +293,17 @@ namespace MelnoVik.BelviTec
 
         public static bool IsCurrentUserValid(string operationName, string MachineAppIdentifier)
         {
-            bool funcIsCurrentUserValid = default;
-            ClientContext ClientContext = GetCurrentThreadClientContext();
-            if (ClientContext == null || string.IsNullOrEmpty(ClientContext.UserId))
+            bool isValid = default;
+            ClientContext clientContext = GetCurrentThreadClientContext();
+            if (clientContext == null || string.IsNullOrEmpty(clientContext.UserId))
             {
-                funcIsCurrentUserValid = false;
+                isValid = false;
             }
             else
             {
-                funcIsCurrentUserValid = true;
+                isValid = true;
             }
-            return funcIsCurrentUserValid;
+            return isValid;
         }
     }
 }
