@@ -91,8 +91,8 @@ namespace LakeTraxClient
         }
 
         /// <summary>
-        /// Together with the 30000 interval this allows 60 retries spaced 30 seconds apart, about
-        /// 30 minutes of retrying in all.
+        /// Together with <see cref="ServiceCallRetryInterval"/> this allows 60 retries spaced 30
+        /// seconds apart, about 30 minutes of retrying in all.
         /// </summary>
         public static int ServiceCallRetryCount
         {
